@@ -114,5 +114,21 @@ namespace MSMQEmailService_Belverex.Utility
                 return ConfigurationManager.AppSettings["Bcc"];
             }
         }
+
+        public static string CryptoKey
+        {
+            get
+            {
+                return ConfigurationManager.AppSettings["cryptoKey"];
+            }
+        }
+
+        public static string EmailConnection
+        {
+            get
+            {
+                return ConfigurationManager.ConnectionStrings["EmailConnection"].ConnectionString;
+            }
+        }
     }
 }
