@@ -5,7 +5,7 @@
 set -eu
 cd "$(dirname "$0")"
 run=/tmp/emailservice
-mkdir -p $run/maildir/{tmp,new,cur} $run/www /run/sshd
+mkdir -p $run/maildir/{tmp,new,cur} $run/www $run/queue /run/sshd
 
 pg_ctlcluster 15 main start 2>/dev/null || pg_ctlcluster 15 main status >/dev/null
 su postgres -c "psql -qc \"CREATE ROLE emailservice LOGIN PASSWORD 'emailservice'\"" 2>/dev/null || true
