@@ -94,16 +94,20 @@ namespace MSMQEmailService_Belverex.Tests
         [Fact]
         public void OrderEmailIsSentOnceAndTrackedEachTime()
         {
-            int orderDetailId = new Random().Next(1, int.MaxValue);
-            EmailQueue queue = NewQueue("alice@localhost");
-            queue.EmailSubject += ":" + orderDetailId;
-            queue.EventId = 7;
-            string encryptedTo = queue.EmailTo;
-            Assert.True(Email.SendEmail(queue));
-            queue.EmailTo = encryptedTo;
-            Assert.True(Email.SendEmail(queue));
-            Assert.Single(Mails(queue.EmailSubject));
-            Assert.Equal(2L, Scalar("SELECT count(*) FROM email_detail WHERE order_detail_id = @subject::int", orderDetailId.ToString()));
+            int orderDetailId = new Random().Next(1, int.MaxValue - 1);
+            EmailQueue fromSubject = NewQueue("alice@localhost");
+            fromSubject.EmailSubject += ":" + orderDetailId;
+            EmailQueue fromMessage = NewQueue("alice@localhost");
+            fromMessage.OrderDetailID = orderDetailId + 1;
+            foreach (EmailQueue queue in new[] { fromSubject, fromMessage })
+            {
+                string encryptedTo = queue.EmailTo;
+                Assert.True(Email.SendEmail(queue));
+                queue.EmailTo = encryptedTo;
+                Assert.True(Email.SendEmail(queue));
+                Assert.Single(Mails(queue.EmailSubject));
+                Assert.Equal(2L, Scalar("SELECT count(*) FROM email_detail WHERE email_subject = @subject AND is_sent", queue.EmailSubject));
+            }
         }
 
         [Fact]
