@@ -94,7 +94,7 @@ namespace MsmqStub
             }
             while (DateTime.UtcNow < end && !listener.Stopping.Token.WaitHandle.WaitOne(200));
             message = null;
-            return listener.Stopping.IsCancellationRequested;
+            return false;
         }
         public IAsyncResult BeginTryReceive(TimeSpan timeout, AsyncCallback callback, object state)
         {
