@@ -21,7 +21,7 @@ namespace BAL
             using (NpgsqlConnection connection = new NpgsqlConnection(Config.EmailConnection))
             using (NpgsqlCommand command = new NpgsqlCommand("SELECT EXISTS (SELECT 1 FROM email_detail WHERE order_detail_id = @orderDetailId AND email_event_id = @eventId AND is_sent)", connection))
             {
-                command.Parameters.AddWithValue("orderDetailId", emailDetail.OrderDetailID.Value);
+                AddParameter(command, "orderDetailId", emailDetail.OrderDetailID);
                 AddParameter(command, "eventId", emailDetail.EmailEventID);
                 connection.Open();
                 return new EventEmailResponseModel { IsSent = (bool)command.ExecuteScalar() };

@@ -98,7 +98,7 @@ namespace MsmqStub
         }
         public IAsyncResult BeginTryReceive(TimeSpan timeout, AsyncCallback callback, object state)
         {
-            return Async.Begin(() => { Message message; return TryReceive(timeout, out message) ? message : null; }, callback, state);
+            return Async.Begin(() => Receive(timeout), callback, state);
         }
         public bool EndTryReceive(IAsyncResult result, out Message message)
         {
