@@ -61,6 +61,7 @@ namespace MSMQEmailService_Belverex.Tests
             EmailQueue single = NewQueue("erin@localhost");
             single.Name = "Erin Example";
             single.EmailCC = "frank@localhost";
+            single.Attachments = null;
             new QueueService().ProcessIncomingMessage(new MsmqMessage<EmailQueue>(single));
             mail = WaitForMail(single.EmailSubject);
             Assert.Contains("To: \"Erin Example\" <erin@localhost>", mail);

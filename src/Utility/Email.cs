@@ -126,7 +126,7 @@ namespace MSMQEmailService_Belverex.Utility
                         mail.Subject = subject;
                         mail.Body = queue.EmailBodyContent;
                         mail.IsBodyHtml = true;
-                        var attachments = queue.Attachments;
+                        var attachments = queue.Attachments ?? new List<AttachmentsFiles>();
                         if (queue.IsSftpLocation)
                         {
                             //For SFTP Location     
