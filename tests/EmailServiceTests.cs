@@ -84,12 +84,17 @@ namespace MSMQEmailService_Belverex.Tests
         }
 
         [Fact]
-        public void AttachmentOutsideAWebServerFailsTheMailWithError500()
+        public void AttachmentThatCannotBeFetchedFailsTheMailWithError500()
         {
-            EmailQueue queue = NewQueue("alice@localhost", "/etc/hostname");
-            Assert.False(Email.SendEmail(queue));
-            Assert.Equal("500", Scalar("SELECT error_code FROM email_error_log JOIN email_detail USING (email_detail_id) WHERE email_subject = @subject", queue.EmailSubject));
-            Assert.Empty(Mails(queue.EmailSubject));
+            EmailQueue outsideAWebServer = NewQueue("alice@localhost", "/etc/hostname");
+            EmailQueue missingOnSftp = NewQueue("alice@localhost", Run + "/www/" + Guid.NewGuid() + ".txt");
+            missingOnSftp.IsSftpLocation = true;
+            foreach (EmailQueue queue in new[] { outsideAWebServer, missingOnSftp })
+            {
+                Assert.False(Email.SendEmail(queue));
+                Assert.Equal("500", Scalar("SELECT error_code FROM email_error_log JOIN email_detail USING (email_detail_id) WHERE email_subject = @subject", queue.EmailSubject));
+                Assert.Empty(Mails(queue.EmailSubject));
+            }
         }
 
         [Fact]

@@ -165,6 +165,7 @@ namespace MSMQEmailService_Belverex.Utility
                                     catch (Exception ex)
                                     {
                                         Logger.LogMessage("MSMQ Email - Error in " + ex.Message.ToString(), FileLogger.MessageType.Error);
+                                        throw;
                                     }
                                     finally
                                     {
