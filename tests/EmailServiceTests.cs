@@ -112,7 +112,8 @@ namespace MSMQEmailService_Belverex.Tests
                 queue.EmailTo = encryptedTo;
                 Assert.True(Email.SendEmail(queue));
                 Assert.Single(Mails(queue.EmailSubject));
-                Assert.Equal(2L, Scalar("SELECT count(*) FROM email_detail WHERE email_subject = @subject AND is_sent", queue.EmailSubject));
+                Assert.Equal(2L, Scalar("SELECT count(*) FROM email_detail WHERE email_subject = @subject", queue.EmailSubject));
+                Assert.Equal(1L, Scalar("SELECT count(*) FROM email_detail WHERE email_subject = @subject AND is_sent", queue.EmailSubject));
             }
         }
 

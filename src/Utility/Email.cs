@@ -219,6 +219,7 @@ namespace MSMQEmailService_Belverex.Utility
                         if (!IsEmailSent.IsSent)
                         {
                             smtp.Send(mail);
+                            objEmailDetailModel.IsSent = true;
                             Logger.LogMessage("MSMQ Email - Mail sent", FileLogger.MessageType.Event);
                         }
                         else
@@ -229,7 +230,6 @@ namespace MSMQEmailService_Belverex.Utility
 
                     }
 
-                    objEmailDetailModel.IsSent = true;
                     objEmailBAL.TrackEmail(objEmailDetailModel);
                     isSent = true;
                 }
