@@ -54,7 +54,7 @@ namespace MSMQEmailService_Belverex.Utility
                     string body = objEmailDetailModel.EmailBody;
 
                     #region Map Windows server config values 
-                    SmtpClient smtp = new SmtpClient
+                    using (SmtpClient smtp = new SmtpClient
                     {
                         Host = Config.Host,
                         Port = Config.Port,
@@ -62,7 +62,7 @@ namespace MSMQEmailService_Belverex.Utility
                         DeliveryMethod = SmtpDeliveryMethod.Network,
                         UseDefaultCredentials = false,
                         Credentials = new NetworkCredential(fromMail.Address, senderPassword)
-                    };
+                    })
                     #endregion
                     using (MailMessage mail = new MailMessage())
                     {
@@ -188,10 +188,12 @@ namespace MSMQEmailService_Belverex.Utility
                                 {
                                     throw new InvalidOperationException("Attachment location is not a web address: " + file.FilePath);
                                 }
-                                WebClient serverClient = new WebClient();
-                                var serverfile = serverClient.DownloadData(serverUri);
+                                using (WebClient serverClient = new WebClient())
+                                {
+                                    var serverfile = serverClient.DownloadData(serverUri);
 
-                                mail.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(serverfile), file.FileName));
+                                    mail.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(serverfile), file.FileName));
+                                }
                             }
 
                         }
