@@ -70,8 +70,8 @@ namespace MSMQEmailService_Belverex.Utility
                         if (queue.EmailTo.Contains(";"))
                         {
                             Logger.LogMessage("MSMQ Email - multiple recipients - " + Convert.ToString(queue.EmailTo), FileLogger.MessageType.Event);
-                            List<string> MailAddress = queue.EmailTo.Split(';').ToList<string>();
-                            foreach (var item in MailAddress)
+                            List<string> ToMailAddress = queue.EmailTo.Split(';').ToList<string>();
+                            foreach (var item in ToMailAddress)
                             {
                                 if (item != null && item != "" && item != " ")
                                     mail.To.Add(new MailAddress(item));
@@ -110,9 +110,9 @@ namespace MSMQEmailService_Belverex.Utility
                         #region Bcc Emails. Always add default 'Bcc' email from web.config
                         if (Config.Bcc.Contains(";"))
                         {
-                            List<string> CCMailAddress = Config.Bcc.Split(';').ToList<string>();
+                            List<string> BccMailAddress = Config.Bcc.Split(';').ToList<string>();
                             Logger.LogMessage("MSMQ Email - Bcc recipients - " + Convert.ToString(Config.Bcc), FileLogger.MessageType.Event);
-                            foreach (var item in CCMailAddress)
+                            foreach (var item in BccMailAddress)
                             {
                                 if (item != null && item != "" && item != " ")
                                     mail.Bcc.Add(new MailAddress(item));
@@ -144,21 +144,21 @@ namespace MSMQEmailService_Belverex.Utility
                                     try
                                     {
                                         sftpClient.Connect();
-                                        MemoryStream sftpEmeStream = new MemoryStream();
-                                        sftpEmeStream.Position = 0;
+                                        MemoryStream sftpStream = new MemoryStream();
+                                        sftpStream.Position = 0;
                                         // Attempt to check whether the file exists or not
                                         if (sftpClient.Exists(file.FilePath))
                                         {
-                                            sftpClient.DownloadFile(file.FilePath, sftpEmeStream);
-                                            var sftpFailemebyte = sftpEmeStream.ToArray();
-                                            mail.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(sftpFailemebyte), file.FileName));
+                                            sftpClient.DownloadFile(file.FilePath, sftpStream);
+                                            var sftpFileBytes = sftpStream.ToArray();
+                                            mail.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(sftpFileBytes), file.FileName));
                                         }
                                         else
                                         {
                                             Thread.Sleep(10000);
-                                            sftpClient.DownloadFile(file.FilePath, sftpEmeStream);
-                                            var sftpFailemebyte = sftpEmeStream.ToArray();
-                                            mail.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(sftpFailemebyte), file.FileName));
+                                            sftpClient.DownloadFile(file.FilePath, sftpStream);
+                                            var sftpFileBytes = sftpStream.ToArray();
+                                            mail.Attachments.Add(new System.Net.Mail.Attachment(new MemoryStream(sftpFileBytes), file.FileName));
                                         }
 
                                     }
