@@ -53,7 +53,7 @@ namespace MSMQEmailService_Belverex
             }
             catch (Exception ex)
             {
-                Logger.LogMessage(ex.Message.ToString(), FileLogger.MessageType.Error);
+                Logger.LogMessage(ex.Message, FileLogger.MessageType.Error);
             }
 
         }

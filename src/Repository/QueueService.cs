@@ -27,7 +27,7 @@ namespace MSMQEmailService_Belverex.Repository
 
             try
             {
-                bool isMessageSend = Email.SendEmail(emailQueue);
+                Email.SendEmail(emailQueue);
             }
             catch (Exception ex)
             {

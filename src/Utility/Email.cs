@@ -49,9 +49,8 @@ namespace MSMQEmailService_Belverex.Utility
 
                     //Sender email password                    
                     string senderPassword = Config.SenderPassword;
-                    //Create an email subject and body
+                    //Create an email subject
                     string subject = queue.EmailSubject;
-                    string body = objEmailDetailModel.EmailBody;
 
                     #region Map Windows server config values 
                     using (SmtpClient smtp = new SmtpClient
@@ -69,8 +68,8 @@ namespace MSMQEmailService_Belverex.Utility
                         mail.From = new MailAddress(Config.SenderEmail, Config.SenderName);
                         if (queue.EmailTo.Contains(";"))
                         {
-                            Logger.LogMessage("MSMQ Email - multiple recipients - " + Convert.ToString(queue.EmailTo), FileLogger.MessageType.Event);
-                            List<string> ToMailAddress = queue.EmailTo.Split(';').ToList<string>();
+                            Logger.LogMessage("MSMQ Email - multiple recipients - " + queue.EmailTo, FileLogger.MessageType.Event);
+                            List<string> ToMailAddress = queue.EmailTo.Split(';').ToList();
                             foreach (var item in ToMailAddress)
                             {
                                 if (item != null && item != "" && item != " ")
@@ -79,7 +78,7 @@ namespace MSMQEmailService_Belverex.Utility
                         }
                         else
                         {
-                            Logger.LogMessage("MSMQ Email - single recipients - " + Convert.ToString(queue.EmailTo), FileLogger.MessageType.Event);
+                            Logger.LogMessage("MSMQ Email - single recipients - " + queue.EmailTo, FileLogger.MessageType.Event);
                             mail.To.Add(new MailAddress(queue.EmailTo, queue.Name));
                         }
 
@@ -87,12 +86,12 @@ namespace MSMQEmailService_Belverex.Utility
 
                         #region CC Emails
 
-                        Logger.LogMessage("MSMQ Email - CC recipients - " + Convert.ToString(queue.EmailCC), FileLogger.MessageType.Event);
+                        Logger.LogMessage("MSMQ Email - CC recipients - " + queue.EmailCC, FileLogger.MessageType.Event);
 
                         if (!string.IsNullOrEmpty(queue.EmailCC) && queue.EmailCC.Contains(";"))
                         {
                             
-                            List<string> CCMailAddress = queue.EmailCC.Split(';').ToList<string>();
+                            List<string> CCMailAddress = queue.EmailCC.Split(';').ToList();
                             foreach (var item in CCMailAddress)
                             {
                                 if (item != null && item != "" && item != " ")
@@ -110,8 +109,8 @@ namespace MSMQEmailService_Belverex.Utility
                         #region Bcc Emails. Always add default 'Bcc' email from web.config
                         if (Config.Bcc.Contains(";"))
                         {
-                            List<string> BccMailAddress = Config.Bcc.Split(';').ToList<string>();
-                            Logger.LogMessage("MSMQ Email - Bcc recipients - " + Convert.ToString(Config.Bcc), FileLogger.MessageType.Event);
+                            List<string> BccMailAddress = Config.Bcc.Split(';').ToList();
+                            Logger.LogMessage("MSMQ Email - Bcc recipients - " + Config.Bcc, FileLogger.MessageType.Event);
                             foreach (var item in BccMailAddress)
                             {
                                 if (item != null && item != "" && item != " ")
@@ -164,7 +163,7 @@ namespace MSMQEmailService_Belverex.Utility
                                     }
                                     catch (Exception ex)
                                     {
-                                        Logger.LogMessage("MSMQ Email - Error in " + ex.Message.ToString(), FileLogger.MessageType.Error);
+                                        Logger.LogMessage("MSMQ Email - Error in " + ex.Message, FileLogger.MessageType.Error);
                                         throw;
                                     }
                                     finally
@@ -206,7 +205,7 @@ namespace MSMQEmailService_Belverex.Utility
                             subjectArg = words[0] + ":{XXXX}";
                             Logger.LogMessage("DB Template EmailSubject: " + subjectArg, FileLogger.MessageType.Event);
                             int n;
-                            objEmailDetailModel.OrderDetailID = int.TryParse(words.Last(), out n) ? Convert.ToInt32(words.Last().Trim()) : queue.OrderDetailID;
+                            objEmailDetailModel.OrderDetailID = int.TryParse(words.Last(), out n) ? n : queue.OrderDetailID;
                         }
                         EventEmailResponseModel IsEmailSent = new EventEmailResponseModel();
                         if (objEmailDetailModel.OrderDetailID.HasValue)
@@ -240,10 +239,10 @@ namespace MSMQEmailService_Belverex.Utility
                     objEmailDetailModel.IsSent = false;
                     EmailErrorLogModel emailErrorLog = new EmailErrorLogModel();
                     emailErrorLog.ErrorCode = "500";
-                    emailErrorLog.ErrorDescription = "Email Not send " + ex.Message.ToString();
+                    emailErrorLog.ErrorDescription = "Email Not send " + ex.Message;
 
                     objEmailBAL.TrackEmailError(objEmailDetailModel, emailErrorLog);
-                    Logger.LogMessage(ex.Message.ToString(), FileLogger.MessageType.Error);
+                    Logger.LogMessage(ex.Message, FileLogger.MessageType.Error);
                 }
             }
             else
