@@ -8,7 +8,7 @@ namespace MSMQEmailService_Belverex.Model
     /// <summary>
     /// This type defines the messages that are being sent and received over MSMQ.
     /// </summary>
-    [System.Runtime.Serialization.DataContract()]
+    [DataContract]
     public class EmailQueue
     {
         public EmailQueue()
@@ -16,12 +16,12 @@ namespace MSMQEmailService_Belverex.Model
 
         }
 
-        [System.Runtime.Serialization.DataMemberAttribute(IsRequired = true)]
+        [DataMember(IsRequired = true)]
         public string EmailTo { get; set; }
-        [System.Runtime.Serialization.DataMemberAttribute(IsRequired = true)]
+        [DataMember(IsRequired = true)]
         public string EmailSubject { get; set; }
 
-        [System.Runtime.Serialization.DataMemberAttribute(IsRequired = true)]
+        [DataMember(IsRequired = true)]
         public string EmailBodyContent { get; set; }
 
         public string Name { get; set; }

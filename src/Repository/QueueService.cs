@@ -13,12 +13,12 @@ namespace MSMQEmailService_Belverex.Repository
     /// This class implements a service that inherits IQueueService Interface. 
     /// This service receives messages from MSMQ.
     /// </summary>
-    [ServiceBehaviorAttribute(ConcurrencyMode = ConcurrencyMode.Single, InstanceContextMode = InstanceContextMode.Single)]
+    [ServiceBehavior(ConcurrencyMode = ConcurrencyMode.Single, InstanceContextMode = InstanceContextMode.Single)]
     public class QueueService : IQueueService
     {
         private FileLogger.FileLogger Logger = FileLogger.FileLogger.SingleInstance;
 
-        [OperationBehaviorAttribute(TransactionScopeRequired = true, TransactionAutoComplete = true)]
+        [OperationBehavior(TransactionScopeRequired = true, TransactionAutoComplete = true)]
         public void ProcessIncomingMessage(MsmqMessage<EmailQueue> incomingEmailMessage)
         {
             Logger.LogMessage("MSMQ Email - Process for incoming message ********* Start *********", FileLogger.MessageType.Info);
