@@ -104,9 +104,9 @@ namespace MSMQEmailService_Belverex.Utility
                         }
                         #endregion
 
-                        //Always add default 'Bcc' email from web.config
+                        //Always add default 'Bcc' email from App.config
 
-                        #region Bcc Emails. Always add default 'Bcc' email from web.config
+                        #region Bcc Emails. Always add default 'Bcc' email from App.config
                         if (Config.Bcc.Contains(";"))
                         {
                             List<string> BccMailAddress = Config.Bcc.Split(';').ToList();
